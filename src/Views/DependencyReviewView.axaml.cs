@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace CrmCsvImporterAvalonia.Views
+{
+    public partial class DependencyReviewView : UserControl
+    {
+        public DependencyReviewView()
+        {
+            InitializeComponent();
+        }
+    }
+}
