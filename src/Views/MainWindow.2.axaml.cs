@@ -12,8 +12,11 @@ using Avalonia.VisualTree;
 using CrmCsvImporterAvalonia.ViewModels;
 using CrmCsvImporterLibrary;
 using CrmCsvImporterLibrary.Util;
+using CrmCsvImporterLibrary.ViewModels;
+using CrmCsvImporterAvalonia.Utils;
 using CsvHelper;
 using Serilog;
+using Serilog.Events;
 using System;
 using System.Linq;
 using Velopack;
@@ -90,7 +93,7 @@ public partial class MainWindow : Window
         csvPanel.Children.Add(CreateRow(
             CreateButton("SELECT CSV", OpenFileButton_Clicked),
             CreateLabel("Selected CSV: "),
-            Bound(new TextBlock { VerticalAlignment = VerticalAlignment.Center }, TextBlock.TextProperty, "CsvFilePath")));
+            Bound(new TextBlock { VerticalAlignment = VerticalAlignment.Center }, TextBlock.TextProperty, "CsvFileFullPath")));
         csvPanel.Children.Add(CreateCheckBox("The first row in the CSV is a header", "CsvHasHeader"));
         csvPanel.Children.Add(CreateRow(
             CreateComboBox("CsvQuoteSymbols", "SelectedCsvQuoteSymbol"),
@@ -114,12 +117,13 @@ public partial class MainWindow : Window
 
         // CRM import settings
         Border importSettingsSection = Bound(CreateSection("CRM IMPORT SETTINGS", 10, Brushes.LightGray, out StackPanel importSettingsPanel), InputElement.IsEnabledProperty, "ImportSettingsEnabled");
-        ComboBox moduleComboBox = CreateComboBox("Modules", "SelectedModule");
+        ComboBox moduleComboBox = CreateComboBox("CrmModules", "SelectedModule");
         moduleComboBox.Width = 300;
         moduleComboBox.DropDownOpened += ComboBox_DropDownOpened;
         importSettingsPanel.Children.Add(CreateRow(
             moduleComboBox,
-            CreateLabel("Module to import CSV into")));
+            CreateLabel("Module to import CSV into"),
+            Bound(CreateButton("EDIT MODULE FIELD LABELS", ConfigurationButton_Click), InputElement.IsEnabledProperty, "PreviewEnabled")));
 
         Border previewSection = Bound(CreateSection("IMPORT PREVIEW TABLE", 10, new SolidColorBrush(Color.FromRgb(0xB0, 0xB0, 0xB0)), out StackPanel previewPanel), InputElement.IsEnabledProperty, "PreviewEnabled");
         Button reloadHeaderButton = CreateButton("RELOAD IMPORT PREVIEW TABLE HEADER", UpdateCsvPreviewColumns);
@@ -151,7 +155,7 @@ public partial class MainWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Visible,
             MaxHeight = 1000,
             Margin = new Thickness(0, 0, 20, 0)
-        }, DataGrid.ItemsSourceProperty, "PreviewRows");
+        }, DataGrid.ItemsSourceProperty, "PreviewGridItemsSource");
         nameScope.Register("PreviewGrid", PreviewGrid);
         previewPanel.Children.Add(PreviewGrid);
         importSettingsPanel.Children.Add(previewSection);
@@ -304,5 +308,91 @@ public partial class MainWindow : Window
         // Disabled before cancelling so repeated clicks don't call ImportCancel again.
         senderButton.IsEnabled = false;
         import.ImportCancel();
+    }
+
+    private async void OpenFileButton_Clicked(object? sender, RoutedEventArgs e)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Select CSV",
+            FileTypeFilter = [new FilePickerFileType("CSV") { Patterns = ["*.csv"] }, FilePickerFileTypes.All]
+        });
+        if (files.Count > 0 && files[0].TryGetLocalPath() is { } path)
+        {
+            _viewModel.CsvFileFullPath = path;
+            await LogAndScrollLogListToEnd(LogEventLevel.Information, $"Selected CSV: {path}");
+        }
+    }
+
+    private async void Button_Click_1(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            Directory.CreateDirectory(Helpers.LogFolder);
+            if (!await Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(Helpers.LogFolder)))
+                throw new InvalidOperationException("the desktop did not open it");
+            await LogAndScrollLogListToEnd(LogEventLevel.Information, $"Opened the log file folder {Helpers.LogFolder}");
+        }
+        catch (Exception ex)
+        {
+            await LogAndScrollLogListToEnd(LogEventLevel.Error, $"Opening the log file folder {Helpers.LogFolder} failed: {ex.Message}");
+        }
+    }
+
+    private async void Button_Click_3(object? sender, RoutedEventArgs e)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Load settings from file",
+            FileTypeFilter = [new FilePickerFileType("JSON") { Patterns = ["*.json"] }]
+        });
+        if (files.Count > 0 && files[0].TryGetLocalPath() is { } path)
+            await LoadSettingsAsync(path, includeGlobal: false);
+    }
+
+    private async void Button_Click_4(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(_viewModel.UpdateFeedUrl))
+            {
+                await LogAndScrollLogListToEnd(LogEventLevel.Warning, $"No update feed address is set ({nameof(MainWindowViewModel.UpdateFeedUrl)} in {GetCurrentSettingsFilePath()}).");
+                return;
+            }
+            UpdateManager updateManager = new(new SimpleWebSource(_viewModel.UpdateFeedUrl));
+            if (!updateManager.IsInstalled)
+            {
+                await LogAndScrollLogListToEnd(LogEventLevel.Warning, "This copy was not installed through Velopack, so it cannot update itself.");
+                return;
+            }
+            var update = await updateManager.CheckForUpdatesAsync();
+            if (update is null)
+            {
+                await LogAndScrollLogListToEnd(LogEventLevel.Information, "The program is up to date.");
+                return;
+            }
+            await updateManager.DownloadUpdatesAsync(update);
+            await LogAndScrollLogListToEnd(LogEventLevel.Information, $"Restarting into version {update.TargetFullRelease.Version}.");
+            updateManager.ApplyUpdatesAndRestart(update);
+        }
+        catch (Exception ex)
+        {
+            await LogAndScrollLogListToEnd(LogEventLevel.Error, $"Updating failed: {ex.Message}");
+        }
+    }
+
+    /// <summary>Opens the configuration window for the selected module.</summary>
+    private async void ConfigurationButton_Click(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            ConfigurationManagementViewModel configuration = new(NewCrmRepository(), Helpers.EnsureNotNull(_viewModel.SelectedModule, "module"));
+            await configuration.LoadAsync();
+            await new ConfigurationWindow { DataContext = configuration }.ShowDialog(this);
+        }
+        catch (Exception ex)
+        {
+            await LogAndScrollLogListToEnd(LogEventLevel.Error, $"Opening the module's field labels failed: {ex.Message}");
+        }
     }
 }
