@@ -13,6 +13,8 @@ using CrmCsvImporterAvalonia.Views;
 using CrmCsvImporterLibrary.Repositories;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// One dispatcher and one settings folder serve every test.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CrmCsvImporter.Tests;
 
