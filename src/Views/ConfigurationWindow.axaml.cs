@@ -17,8 +17,8 @@ public partial class ConfigurationWindow : Window
 
     private void CloseButton_Click(object? sender, RoutedEventArgs e)
     {
-        // only close if DataContext is ConfigurationManagementViewModel
-        if (DataContext is ConfigurationManagementViewModel && CheckForUnsavedChanges())
+        // only close if DataContext is ConfigurationManagementViewModel; OnClosing asks about unsaved changes
+        if (DataContext is ConfigurationManagementViewModel)
         {
             Close();
         }
