@@ -120,10 +120,12 @@ public partial class MainWindow : Window
         ComboBox moduleComboBox = CreateComboBox("CrmModules", "SelectedModule");
         moduleComboBox.Width = 300;
         moduleComboBox.DropDownOpened += ComboBox_DropDownOpened;
+        Button configurationButton = Bound(CreateButton("EDIT MODULE FIELD LABELS", ConfigurationButton_Click), InputElement.IsEnabledProperty, "PreviewEnabled");
+        configurationButton.Margin = new Thickness(10, 0, 0, 0);
         importSettingsPanel.Children.Add(CreateRow(
             moduleComboBox,
             CreateLabel("Module to import CSV into"),
-            Bound(CreateButton("EDIT MODULE FIELD LABELS", ConfigurationButton_Click), InputElement.IsEnabledProperty, "PreviewEnabled")));
+            configurationButton));
 
         Border previewSection = Bound(CreateSection("IMPORT PREVIEW TABLE", 10, new SolidColorBrush(Color.FromRgb(0xB0, 0xB0, 0xB0)), out StackPanel previewPanel), InputElement.IsEnabledProperty, "PreviewEnabled");
         Button reloadHeaderButton = CreateButton("RELOAD IMPORT PREVIEW TABLE HEADER", UpdateCsvPreviewColumns);

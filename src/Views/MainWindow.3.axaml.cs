@@ -34,8 +34,9 @@ public partial class MainWindow : Window
         InitializeComponent();
         Closing += MainWindow_Closing;
         import = new Import(_viewModel, ReadCsvFileAsync, LogAndScrollLogListToEnd);
-        if (File.Exists(GetCurrentSettingsFilePath()))
-            _ = LoadSettingsAsync(GetCurrentSettingsFilePath(), includeGlobal: true);
+        var settingsFilePath = GetCurrentSettingsFilePath();
+        if (File.Exists(settingsFilePath))
+            _ = LoadSettingsAsync(settingsFilePath, includeGlobal: true);
     }
 
     /// <summary>A column takes part in the import only when it is mapped to a CRM field.</summary>
