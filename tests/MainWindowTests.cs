@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using CrmCsvImporterAvalonia.ViewModels;
-using CrmCsvImporterAvalonia.Views;
 using Serilog.Events;
 
 namespace CrmCsvImporter.Tests;

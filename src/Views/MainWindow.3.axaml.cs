@@ -79,6 +79,10 @@ public partial class MainWindow : Window
                 _viewModel.CrmModules.Remove(gone);
             foreach (var added in modules.Except(_viewModel.CrmModules).ToList())
                 _viewModel.CrmModules.Add(added);
+            // A module restored from the settings shows in the combo box once it is among the items.
+            var selectedModule = _viewModel.SelectedModule;
+            _viewModel.SelectedModule = null;
+            _viewModel.SelectedModule = selectedModule;
             if (!_viewModel.CrmUrlHistory.Contains(_viewModel.CrmUrl))
                 _viewModel.CrmUrlHistory.Add(_viewModel.CrmUrl);
             await LogAndScrollLogListToEnd(LogEventLevel.Information, $"Loaded {modules.Count} modules from {_viewModel.CrmUrl}");
