@@ -38,6 +38,25 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
+    public async Task WindowClosesWhenSettingsCannotBeSaved()
+    {
+        var path = MainWindow.GetCurrentSettingsFilePath();
+        // A folder where the file goes makes the save fail.
+        Directory.CreateDirectory(path);
+        try
+        {
+            var window = Ui.OpenWindow();
+            window.Close();
+            await Ui.Until(() => !window.IsVisible, "window closed after a failed save");
+            Assert.True(window.Logged("settings.json"));
+        }
+        finally
+        {
+            Directory.Delete(path);
+        }
+    }
+
+    [AvaloniaFact]
     public void SettingsFileRestoresJobSettingsOnly()
     {
         var vm = Ui.OpenWindow().ViewModel();

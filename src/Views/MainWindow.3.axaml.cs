@@ -241,14 +241,17 @@ public partial class MainWindow : Window
             // handler, before the async save ends.
             e.Cancel = true;
             await SaveCurrentSettings(GetCurrentSettingsFilePath());
-            // Unsubscribe before Close so the second close does not re-enter this handler and save
-            // again.
-            Closing -= MainWindow_Closing;
-            Close();
         }
         catch (Exception ex)
         {
             await LogAndScrollLogListToEnd(LogEventLevel.Error, ex.ToString());
+        }
+        finally
+        {
+            // Closes even when the save failed, whose error is in the log. Unsubscribe before Close
+            // so the second close does not re-enter this handler and save again.
+            Closing -= MainWindow_Closing;
+            Close();
         }
     }
 }
