@@ -59,9 +59,9 @@ public partial class MainWindow : Window
             Bound(new Slider { Width = 200, Minimum = 0, Maximum = 10, Margin = new Thickness(0, 0, 10, 0) }, Slider.ValueProperty, "UiScale"),
             Bound(new TextBox { Width = 100, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, TextBox.TextProperty, "UiScale"),
             CreateLabel("UI scale")));
-        settingsPanel.Children.Add(CreateButton("SAVE SETTINGS TO FILE", Button_Click_2));
-        settingsPanel.Children.Add(CreateButton("LOAD SETTINGS FROM FILE", Button_Click_3));
-        settingsPanel.Children.Add(CreateButton("UPDATE TO NEWEST VERSION", Button_Click_4));
+        settingsPanel.Children.Add(CreateButton("SAVE SETTINGS TO FILE", SaveSettingsButton_Click));
+        settingsPanel.Children.Add(CreateButton("LOAD SETTINGS FROM FILE", LoadSettingsButton_Click));
+        settingsPanel.Children.Add(CreateButton("UPDATE TO NEWEST VERSION", UpdateButton_Click));
         rootPanel.Children.Add(settingsSection);
 
         // Scaled area
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             CreateRadioButton("UpdateFilterMatchRadio", "When the filter returns multiple records, update all of them", "UpdateAllOnMultipleMatches", true),
             CreateRadioButton("UpdateFilterMatchRadio", "When the filter returns multiple records, update the first one", "UpdateFirstOnMultipleMatches", true)),
             InputElement.IsEnabledProperty, "UpdateFilterOptionsEnabled"));
-        importSettingsPanel.Children.Add(CreateButton("TEST UPDATE MATCH FILTER (will use the first row in the preview table for values)", Button_Click));
+        importSettingsPanel.Children.Add(CreateButton("TEST UPDATE MATCH FILTER (will use the first row in the preview table for values)", TestUpdateMatchFilterButton_Click));
         importSettingsPanel.Children.Add(CreateCheckBox("Run field formulas for affected records", "RunFieldFormulas"));
         scaledPanel.Children.Add(importSettingsSection);
 
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
             Bound(CreateButton("PAUSE IMPORT", ImportPause), InputElement.IsEnabledProperty, "PauseImportEnabled"),
             Bound(CreateButton("CONTINUE IMPORT", ImportContinue), InputElement.IsEnabledProperty, "ContinueImportEnabled"),
             Bound(CreateButton("CANCEL IMPORT", ImportCancel), InputElement.IsEnabledProperty, "CancelImportEnabled"),
-            CreateButton("OPEN LOG FILE FOLDER", Button_Click_1));
+            CreateButton("OPEN LOG FILE FOLDER", OpenLogFolderButton_Click));
         controlButtonsRow.Spacing = 10;
         controlButtonsRow.Margin = new Thickness(0, 10, 0, 10);
         controlsPanel.Children.Add(controlButtonsRow);
@@ -283,10 +283,10 @@ public partial class MainWindow : Window
         return Bound(radioButton, ToggleButton.IsCheckedProperty, path);
     }
 
-    private void Button_Click_2(object? sender, RoutedEventArgs e)
+    private void SaveSettingsButton_Click(object? sender, RoutedEventArgs e)
     {
-        GenerateSettings generate_settings = new();
-        generate_settings.GenerateSettingsTemplate();
+        GenerateSettings generateSettings = new();
+        generateSettings.GenerateSettingsTemplate();
     }
 
     private void ImportStart(object? sender, RoutedEventArgs e)
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Button_Click_1(object? sender, RoutedEventArgs e)
+    private async void OpenLogFolderButton_Click(object? sender, RoutedEventArgs e)
     {
         try
         {
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Button_Click_3(object? sender, RoutedEventArgs e)
+    private async void LoadSettingsButton_Click(object? sender, RoutedEventArgs e)
     {
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             await LoadSettingsAsync(path, includeGlobal: false);
     }
 
-    private async void Button_Click_4(object? sender, RoutedEventArgs e)
+    private async void UpdateButton_Click(object? sender, RoutedEventArgs e)
     {
         try
         {

@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Button_Click(object? sender, RoutedEventArgs e) => await import.TestUpdateMatchFilter();
+    private async void TestUpdateMatchFilterButton_Click(object? sender, RoutedEventArgs e) => await import.TestUpdateMatchFilter();
 
     /// <summary>Reads a settings file into the window; with includeGlobal, the app's own settings too.</summary>
     private async Task LoadSettingsAsync(string path, bool includeGlobal)
