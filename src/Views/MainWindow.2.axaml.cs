@@ -291,13 +291,8 @@ public partial class MainWindow : Window
 
     private void ImportStart(object? sender, RoutedEventArgs e)
     {
-        // Only assigns WindowState when it differs from Maximized, so an already maximized window
-        // gets no redundant state change before the import starts.
-        WindowState windowState = this.WindowState;
-        WindowState currentWindowState = windowState;
-        windowState = WindowState.Maximized;
-        if (currentWindowState != windowState)
-            this.WindowState = WindowState.Maximized;
+        if (WindowState != WindowState.Maximized)
+            WindowState = WindowState.Maximized;
 
         import.ImportStart();
     }

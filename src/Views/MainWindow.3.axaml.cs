@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         CsvConfiguration? config = null;
         // The path and configuration are read on the UI thread so that view-model state is read
         // there.
-        await Dispatcher.UIThread.InvokeAsync(async () =>
+        await Dispatcher.UIThread.InvokeAsync(() =>
         {
             path = _viewModel.CsvFileFullPath;
             config = GetCsvConfiguration();
@@ -200,7 +200,7 @@ public partial class MainWindow : Window
         {
             // Without a header, names come from the first record's field count, e.g. three fields
             // give "field 1" to "field 3".
-            headers.AddRange(Enumerable.Range(1, csv.Parser.Count).Select(x => $"field {x}").ToList());
+            headers.AddRange(Enumerable.Range(1, csv.Parser.Count).Select(x => $"field {x}"));
         }
         if (getOnlyHeader)
         {
