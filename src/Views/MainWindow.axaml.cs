@@ -74,27 +74,27 @@ namespace CrmCsvImporterAvalonia.Views
                 // When IsColumnEnabledOverall is false, everything under this panel is disabled.
                 // The per-control IsEnabled bindings further down can only narrow that further,
                 // never re-enable a control.
-                var relationChecker = new StackPanel
+                var columnOptionsPanel = new StackPanel
                 {
                     Orientation = Orientation.Vertical,
                     [!InputElement.IsEnabledProperty] = new Avalonia.Data.Binding("IsColumnEnabledOverall")
                 };
 
-                headerTemplate.Children.Add(relationChecker);
+                headerTemplate.Children.Add(columnOptionsPanel);
 
-                relationChecker.Children.Add(new CheckBox
+                columnOptionsPanel.Children.Add(new CheckBox
                 {
                     Content = "Use field value as a filter to find a related record's CRMID"
                 });
                 // Children.Last() refers to the control added on the line just above. Each Bind
                 // must stay directly after its Add, or it will attach to the wrong control.
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationChecked"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationChecked"));
 
-                relationChecker.Children.Add(new CheckBox
+                columnOptionsPanel.Children.Add(new CheckBox
                 {
                     Content = "Create an empty entity if the id doesn't exist (only works for relation fields)"
                 });
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("CreateDummyDataIfIdNotFound"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("CreateDummyDataIfIdNotFound"));
 
                 var dropDownRelated = new StackPanel
                 {
@@ -118,10 +118,10 @@ namespace CrmCsvImporterAvalonia.Views
                     Margin = new Avalonia.Thickness(10, 0, 0, 0)
                 });
 
-                relationChecker.Children.Add(dropDownRelated);
+                columnOptionsPanel.Children.Add(dropDownRelated);
                 // The related-module picker is disabled as a whole panel, so the combo box and its
                 // label are disabled together.
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationModuleEnabled"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationModuleEnabled"));
 
                 // Avalonia scopes a RadioButton GroupName to the whole window, not the parent
                 // panel. If every column reused the same name, all columns' radios would form one
@@ -129,42 +129,42 @@ namespace CrmCsvImporterAvalonia.Views
                 // option set keeps each group separate.
                 string relationRadioGroupName = Guid.NewGuid().ToString() + "ColumnFilterRadio";
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "When the filter returns multiple records, use none of them",
                     GroupName = relationRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationRadioEnabled"));
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationNoneChecked"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationRadioEnabled"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationNoneChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "When the filter returns multiple records, use the first one",
                     GroupName = relationRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationRadioEnabled"));
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationFirstChecked"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationRadioEnabled"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationFirstChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "When the filter returns multiple records, use all of them (only works for many-to-many relation fields)",
                     GroupName = relationRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationRadioEnabled"));
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationAllChecked"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRelationRadioEnabled"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRelationAllChecked"));
 
-                relationChecker.Children.Add(new CheckBox
+                columnOptionsPanel.Children.Add(new CheckBox
                 {
                     Content = "Truncate if too long",
                 });
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsTruncateChecked"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsTruncateChecked"));
 
                 var regexCheckBox = new CheckBox
                 {
                     Content = "Apply RegEx before importing"
                 };
                 regexCheckBox.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexChecked"));
-                relationChecker.Children.Add(regexCheckBox);
+                columnOptionsPanel.Children.Add(regexCheckBox);
 
                 var regexInputSp = new StackPanel
                 {
@@ -186,68 +186,68 @@ namespace CrmCsvImporterAvalonia.Views
                     Margin = new Avalonia.Thickness(10, 0, 0, 0)
                 });
 
-                relationChecker.Children.Add(regexInputSp);
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
+                columnOptionsPanel.Children.Add(regexInputSp);
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
 
                 // This needs a fresh GUID for the same reason as the relation group, so regex
                 // choices in different columns stay independent.
                 string regexRadioGroupName = Guid.NewGuid().ToString() + "ColumnRegexRadio";
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "When the regex has multiple matches, use none of them",
                     GroupName = regexRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexNoneChecked"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexNoneChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "When the regex has multiple matches, use all of them (separated with \", \")",
                     GroupName = regexRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexAllChecked"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexAllChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "When the regex has multiple matches, use the first one",
                     GroupName = regexRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexFirstChecked"));
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsRegexEnabled"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsRegexFirstChecked"));
 
                 // This uses its own unique group name, so the empty-value choice in one column
                 // never unchecks another column's choice.
                 string emptyValueRadioGroupName = Guid.NewGuid().ToString() + "ColumnEmptyValueRadio";
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "Change empty values to empty strings",
                     GroupName = emptyValueRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyToEmptyChecked"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyToEmptyChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "Change empty values to null",
                     GroupName = emptyValueRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyToNullChecked"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyToNullChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "Ignore empty values (don't send to CRM)",
                     GroupName = emptyValueRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyIgnoreChecked"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyIgnoreChecked"));
 
-                relationChecker.Children.Add(new RadioButton
+                columnOptionsPanel.Children.Add(new RadioButton
                 {
                     Content = "Change empty values to custom string",
                     GroupName = emptyValueRadioGroupName
                 });
-                relationChecker.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyToCustomStringChecked"));
+                columnOptionsPanel.Children.Last().Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsEmptyToCustomStringChecked"));
 
                 var emptyInputSp = new StackPanel
                 {
@@ -269,15 +269,15 @@ namespace CrmCsvImporterAvalonia.Views
                     Margin = new Avalonia.Thickness(10, 0, 0, 0)
                 });
 
-                relationChecker.Children.Add(emptyInputSp);
-                relationChecker.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsEmptyToCustomStringEnabled"));
+                columnOptionsPanel.Children.Add(emptyInputSp);
+                columnOptionsPanel.Children.Last().Bind(InputElement.IsEnabledProperty, new Avalonia.Data.Binding("IsEmptyToCustomStringEnabled"));
 
                 var updateCheckbox = new CheckBox
                 {
                     Content = "Update match column"
                 };
                 updateCheckbox.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsUpdateMatchColumn"));
-                relationChecker.Children.Add(updateCheckbox);
+                columnOptionsPanel.Children.Add(updateCheckbox);
 
                 // The binding path indexes the row's Cells list by i, so grid column i+1 shows
                 // cell i of each row. Cells[i] must line up with PreviewGridColumns[i]. A row with
@@ -301,7 +301,7 @@ namespace CrmCsvImporterAvalonia.Views
             _viewModel.PreviewGridItemsSource.Clear();
             foreach (var row in rows)
             {
-                var crmRow = new CsvRow()
+                var csvRow = new CsvRow()
                 {
                     RowNumber = row.RowNumber
                 };
@@ -309,10 +309,10 @@ namespace CrmCsvImporterAvalonia.Views
                 // Cells by position.
                 foreach (var cellValue in row.CellValues)
                 {
-                    crmRow.Cells.Add(cellValue);
+                    csvRow.Cells.Add(cellValue);
                 }
 
-                _viewModel.PreviewGridItemsSource.Add(crmRow);
+                _viewModel.PreviewGridItemsSource.Add(csvRow);
             }
         }
     }
