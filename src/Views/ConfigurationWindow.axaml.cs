@@ -60,7 +60,7 @@ public partial class ConfigurationWindow : Window
         return result.Result == MsBox.Avalonia.Enums.ButtonResult.No;
     }
 
-    private void Acquire_PointerPressed(object? sender, PointerPressedEventArgs e)
+    private void FieldRow_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var sourceControl = sender as Control;
         if (sourceControl?.DataContext is not CrmField dragProperty)
